@@ -74,10 +74,11 @@ namespace Pribedex.ServerClient
 			serverResponse = "";
 			errorMessage = "";
 
+			Socket client = null;
 			try
 			{
 				// Create a TCP/IP socket.
-				Socket client = new Socket( AddressFamily.InterNetwork,
+				client = new Socket( AddressFamily.InterNetwork,
 					SocketType.Stream, ProtocolType.Tcp );
 
 				// Connect to the remote endpoint.
@@ -85,10 +86,10 @@ namespace Pribedex.ServerClient
 					this.HostPort, ConnectCallback, client );
 				
 				// wait 60 seconds
-				if (! connectDone.WaitOne( 60000, false))
+				if (! connectDone.WaitOne( 60000, false) || !client.Connected )
 				{
-					// A failed EndConnect also ends here, after the full 60 seconds, because
-					// ConnectCallback records the exception without setting connectDone.
+					// A failed EndConnect also ends here, as soon as ConnectCallback has recorded
+					// the exception.
 					errors += String.Format( L_PFServerClient.Can_connect_to_on_port, this.HostName, this.HostPort);
 					return false;
 				}
@@ -120,6 +121,7 @@ namespace Pribedex.ServerClient
 				// Runs on every exit path, so errorMessage carries callback errors even when true
 				// is returned.
 				errorMessage = errors.Trim();
+				if ( client != null ) client.Close();
 			}
 
 			return true;
@@ -141,6 +143,7 @@ namespace Pribedex.ServerClient
 			catch ( Exception e )
 			{
 				errors += String.Format( L_PFServerClient.Exception_caught_in_ConnectCallback, e.ToString() );
+				connectDone.Set();
 			}
 		}
 
@@ -159,6 +162,7 @@ namespace Pribedex.ServerClient
 			catch ( Exception e )
 			{
 				errors += String.Format( L_PFServerClient.Exception_caught_in_Receive, e.ToString() );
+				receiveDone.Set();
 			}
 		}
 
@@ -240,6 +244,7 @@ namespace Pribedex.ServerClient
 			catch ( Exception e )
 			{
 				errors += String.Format( L_PFServerClient.Exception_caught_in_SendCallback, e.ToString() );
+				sendDone.Set();
 			}
 		}
 

@@ -197,5 +197,29 @@ namespace Pribedex.ServerClient.Tests
 			Assert.Equal( -1, helpers.GetQueueLength( null ) );
 			Assert.Contains( "Can't connect to 127.0.0.1 on port " + port + ".", helpers.ErrorMessage );
 		}
+
+		// The peer resets the connection while a large job is still being sent.
+		[Fact]
+		public void WhenThePeerResetsDuringTheSend_SubmitJobFails_AndReturns()
+		{
+			TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
+			listener.Start();
+			new Thread( () =>
+			{
+				Socket peer = listener.AcceptSocket();
+				peer.LingerState = new LingerOption( true, 0 );
+				peer.Close();
+			} ) { IsBackground = true }.Start();
+			ServerJob job = new ServerJob( "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port );
+			job.SetJobVariable( "ProjectName", "Brochure" );
+			job.SetJobVariable( "JobName", "Spring" );
+			job.SetDocumentVariable( "Text", new string( 'x', 16 * 1024 * 1024 ) );
+
+			string transactionId = "not returned";
+			Assert.True( System.Threading.Tasks.Task.Run( () => transactionId = job.SubmitJob() ).Wait( 30000 ) );
+			listener.Stop();
+			Assert.Null( transactionId );
+			Assert.Contains( "SendCallback", job.ErrorMessage );
+		}
 	}
 }
