@@ -1,7 +1,7 @@
 /*
  * Performs the same single request-and-reply exchange as AsynchronousServerClient, but with
  * blocking socket calls on the caller's thread and no connect timeout. The host name is resolved
- * through DNS and the first returned address is used; the request goes out as UTF-16 and the reply
+ * through DNS and the first returned IPv4 address is used; the request goes out as UTF-16 and the reply
  * is read until the server closes the connection.
  */
 using System;
@@ -39,7 +39,7 @@ namespace Pribedex.ServerClient
 			{
 				socket = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
 
-				IPEndPoint ipe = new IPEndPoint( Dns.GetHostEntry( this.HostName ).AddressList[0], this.HostPort );
+				IPEndPoint ipe = new IPEndPoint( Array.Find( Dns.GetHostEntry( this.HostName ).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork ), this.HostPort );
 				socket.Connect( ipe );
 
 				socket.Send( Encoding.Unicode.GetBytes( commandPacket ) );
