@@ -5,10 +5,6 @@
  * each holding one var element per entry.
  */
 using System.Collections;
-using System.IO;
-using System.Net.Sockets;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 

@@ -7,9 +7,6 @@
  */
 using System;
 using System.Collections;
-using System.Net.Sockets;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
 namespace Pribedex.ServerClient
 {
 	public class ServerHelpers

@@ -9,9 +9,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net.Sockets;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
 
 
 namespace Pribedex.ServerClient
