@@ -110,9 +110,9 @@ namespace Pribedex.ServerClient
 			string returnValue = null;
 
 			AsynchronousServerClient client = new AsynchronousServerClient( this.HostName, this.HostPort, false);
-			bool response = client.SubmitCommandPacket( commandPacket, out serverResponse, out this.errorMessage);
+			bool submitted = client.SubmitCommandPacket( commandPacket, out serverResponse, out this.errorMessage);
 
-			if( response && serverResponse != null)
+			if( submitted && serverResponse != null)
 			{
 				if( serverResponse.StartsWith( "R0000000: "))
 				{
