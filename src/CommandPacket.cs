@@ -19,8 +19,6 @@ namespace Pribedex.ServerClient
 												Hashtable docVariables,
 												string projectType )
 		{
-			string commandPacket = null;
-
 			StringBuilder sb = new StringBuilder();
 
 			//************************
@@ -92,10 +90,8 @@ namespace Pribedex.ServerClient
 				// disposed until the using block ends.
 				writer.Flush();
 
-				commandPacket = sb.ToString();
+				return sb.ToString();
 			}
-
-			return commandPacket;
 		}
 	}
 }
